@@ -7,6 +7,7 @@
  * GenPlace.TryPlaceThing lets them land there; any other Direct placement of a weapon onto a spot
  * cell becomes a Near placement that skips the cell.
  */
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
